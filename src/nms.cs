@@ -1724,7 +1724,7 @@ using System.Net.NetworkInformation;
       public static void Close() {
         for (int i=0; i<MAXTHREADS; i++) scanThread[i].Abort();
         for (int i = 0; i < MAXTHREADS; i++) {
-          while (scanThread[i].ThreadState != System.Threading.ThreadState.Stopped) Thread.Sleep(1);
+          while ((scanThread[i].ThreadState & System.Threading.ThreadState.Stopped) == 0) Thread.Sleep(1);
         }
       }
 
@@ -1841,7 +1841,7 @@ using System.Net.NetworkInformation;
       public static void Close() {
         for (int i=0; i<MAXTHREADS; i++) scanThread[i].Abort();
         for (int i = 0; i < MAXTHREADS; i++) {
-          while (scanThread[i].ThreadState != System.Threading.ThreadState.Stopped) Thread.Sleep(1);
+          while ((scanThread[i].ThreadState & System.Threading.ThreadState.Stopped) == 0) Thread.Sleep(1);
         }
       }
 
@@ -1910,7 +1910,7 @@ using System.Net.NetworkInformation;
       //
       public  static IPAddress discoveryStart;
       public  static IPAddress discoveryEnd;
-      private static IPAddress discoveryNext;
+      public  static IPAddress discoveryNext;
       private static Thread[]  discoveryThread = new System.Threading.Thread[MAXTHREADS];
       static private Semaphore discoveryWait = new System.Threading.Semaphore(MAXTHREADS,MAXTHREADS);
       static private Object sync = new Object();
@@ -1978,7 +1978,7 @@ using System.Net.NetworkInformation;
         for (int i=0; i<MAXTHREADS; i++) discoveryThread[i].Abort();
         Save();
         for (int i = 0; i < MAXTHREADS; i++) {
-          while (discoveryThread[i].ThreadState != System.Threading.ThreadState.Stopped) Thread.Sleep(1);
+          while ((discoveryThread[i].ThreadState & System.Threading.ThreadState.Stopped) == 0) Thread.Sleep(1);
         }
       }
 
@@ -2285,11 +2285,12 @@ using System.Net.NetworkInformation;
       public static void Close() {
         for (int i=0; i<MAXTHREADS; i++) collectThread[i].Abort();
         for (int i = 0; i < MAXTHREADS; i++) {
-          while (collectThread[i].ThreadState != System.Threading.ThreadState.Stopped) Thread.Sleep(1);
+          while ((collectThread[i].ThreadState & System.Threading.ThreadState.Stopped) == 0) Thread.Sleep(1);
         }
       }
 
       public static void timer_Tick(Object obj, EventArgs e) {
+        if (device.max == 0) return; // no device yet to collect from
         lock (sync) {
           if (scanDeviceIndex == DEVICEMAX) {
             scanDeviceIndex = 0;

@@ -1,0 +1,11 @@
+namespace nms {
+using System;
+using System.Windows.Forms;
+
+  static class Program {
+    [STAThread]
+    static void Main() {
+      Application.Run(new NMS());
+    }
+  }
+}
