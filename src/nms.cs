@@ -1563,7 +1563,7 @@ using System.Net.NetworkInformation;
           ret = true;
           devices[dev].SNMPcheck = true;
           if (firsttime) devices[dev].type = 2;
-          if (firsttime && snmp.snmpString.Length > 0 && !snmp.snmpString.StartsWith("\0")) devices[dev].sysName = snmp.snmpString;
+          if (firsttime && snmp.snmpString.Length > 0 && !snmp.snmpString.StartsWith("\0", StringComparison.Ordinal)) devices[dev].sysName = snmp.snmpString;
           snmp.snmpMib = "1.3.6.1.2.1.1.6.0";
           if (snmp.get("get") == 0x04) {
             devices[dev].sysLocation = snmp.snmpString;

@@ -1,0 +1,85 @@
+namespace nms.tests {
+using System;
+using System.IO;
+using System.Net;
+using System.Windows.Forms;
+using Xunit;
+
+  // The jobs that run by themselves, against the lab's hosts and its SNMP device 127.0.0.1.
+  public class JobTests {
+    static string router = Lab.Devices("", Lab.Device("labrouter", "127.0.0.1", true));
+
+    [Fact]
+    public void DiscoveryAddsTheHostsWithTheirSnmpData() {
+      Lab.Run(() => {
+        NMS nms = Lab.Start();
+        Assert.True(Lab.Until(() => NMS.device.max == 3, 30));
+        NMS.device.Device agent = NMS.device.devices[NMS.device.FindIP(IPAddress.Parse("127.0.0.1"))];
+        Assert.Equal("labrouter", agent.sysName);
+        Assert.Equal("lab", agent.sysLocation);
+        Assert.Equal(1, agent.type);
+        Assert.Equal("lo", agent.ifInf[0].ifDescr);
+        Assert.Equal("255.255.0.0", agent.ifInf[0].ipAdEntNetMask);
+        NMS.device.Device host = NMS.device.devices[NMS.device.FindIP(IPAddress.Parse("127.0.0.3"))];
+        Assert.Equal("127.0.0.3", host.sysName);
+        Assert.False(host.SNMPcheck);
+        nms.Close();
+      }, "discovery.xml", Lab.Discovery("127.0.0.1", "127.0.0.4"));
+    }
+
+    [Fact]
+    public void TrapIsLoggedAndItsAgentAddedOrScannedAgain() {
+      Lab.Run(() => {
+        NMS nms = Lab.Start();
+        Lab.Shell("snmptrap -v 1 -c public 127.0.0.1:162 1.3.6.1.4.1.9 127.0.0.5 2 0 '' 1.3.6.1.2.1.2.2.1.1.2 i 2");
+        Assert.True(Lab.Until(() => Lab.Log().Contains("SNMP Trap: 127.0.0.5, linkDown:0, "), 20));
+        Assert.Contains("[ifIndex.2]2, ", Lab.Log());
+        Assert.NotEqual(-1, NMS.device.FindIP(IPAddress.Parse("127.0.0.5")));
+        Lab.Shell("snmptrap -v 1 -c public 127.0.0.1:162 1.3.6.1.4.1.9 127.0.0.1 3 0 '' 1.3.6.1.2.1.2.2.1.1.1 i 1");
+        Assert.True(Lab.Until(() => Lab.Log().Contains("SNMP Trap: 127.0.0.1, linkUp:0, [ifIndex.1]1, labrouter"), 20));
+        nms.Close();
+      }, "device.xml", router);
+    }
+
+    [Fact]
+    public void ScanMarksAHostThatStopsAnsweringDownAndAlarmsUntilAcknowledged() {
+      Lab.Run(() => {
+        Lab.Shell("ip addr replace 127.1.0.5/32 dev lo");
+        NMS nms = Lab.Start();
+        Assert.True(Lab.Until(() => NMS.device.devices[0].pingdata != "", 20));
+        Lab.Shell("ip addr del 127.1.0.5/32 dev lo");
+        Assert.True(Lab.Until(() => Lab.Log().Contains("Interface down host:Unknown - 127.1.0.5"), 60));
+        Assert.Equal(3, NMS.device.devices[0].ifInf[0].status);
+        Assert.False(NMS.device.devices[0].ifInf[0].alarmack);
+        Lab.Menu(nms, "Acknowledge Alarms");
+        Assert.True(NMS.device.devices[0].ifInf[0].alarmack);
+        nms.Close();
+        Assert.True(File.Exists("P127.1.0.5.rrd"));
+      }, "device.xml", Lab.Devices("", Lab.Device("host", "127.1.0.5", false)));
+    }
+
+    [Fact]
+    public void TrafficIsCollectedAndItsDayGraphShown() {
+      Lab.Run(() => {
+        NMS.SNMPCollectInterval = 2000;
+        NMS nms = Lab.Start();
+        Assert.True(Lab.Until(() => File.Exists("S127.0.0.1.rrd"), 20));
+        Form graph = Lab.Modal(() => Lab.DeviceMenu(nms, 0, "Day traffic lo"));
+        Assert.IsType<NMS.graph>(graph);
+        Assert.True(File.Exists("g1.png"));
+        nms.Close();
+        Assert.DoesNotContain("RRDtool Stderr", File.ReadAllText("Event.log"));
+      }, "device.xml", router);
+    }
+
+    [Fact]
+    public void ReCheckAddsCdpNeighbours() {
+      Lab.Run(() => {
+        NMS nms = Lab.Start();
+        Assert.True(Lab.Until(() => NMS.device.FindIP(IPAddress.Parse("127.0.0.20")) != -1, 120));
+        Assert.Contains("Device changed labrouter has CDP.", Lab.Log());
+        nms.Close();
+      }, "device.xml", router);
+    }
+  }
+}
