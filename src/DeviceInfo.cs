@@ -110,18 +110,17 @@ using System.Net;
 
     private void OKClick(object sender, EventArgs e) {
       NMS.device.Device d = NMS.device.devices[dev];
+      string[] nat = new string[d.ifNumber];
       IPAddress ip;
       gridInterfaces.EndEdit();
       for (int i = 0; i < d.ifNumber; i++) {
-        string nat = Convert.ToString(gridInterfaces.Rows[i].Cells["NATaddress"].Value).Trim();
-        if (nat != "" && !IPAddress.TryParse(nat, out ip)) {
-          MessageBox.Show("Not an IP address: " + nat, Text);
+        nat[i] = Convert.ToString(gridInterfaces.Rows[i].Cells["NATaddress"].Value).Trim();
+        if (nat[i] != "" && !IPAddress.TryParse(nat[i], out ip)) {
+          MessageBox.Show("Not an IP address: " + nat[i], Text);
           return;
         }
       }
-      for (int i = 0; i < d.ifNumber; i++) {
-        d.ifInf[i].NATaddress = Convert.ToString(gridInterfaces.Rows[i].Cells["NATaddress"].Value).Trim();
-      }
+      for (int i = 0; i < d.ifNumber; i++) d.ifInf[i].NATaddress = nat[i];
       d.hide = checkHide.Checked;
       d.noAlarm = checkNoAlarm.Checked;
       NMS.deviceChanged = true;
