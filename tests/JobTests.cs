@@ -59,14 +59,21 @@ using Xunit;
     }
 
     [Fact]
-    public void TrafficIsCollectedAndItsDayGraphShown() {
+    public void TrafficIsCollectedAndItsDayGraphShownAndPrinted() {
       Lab.Run(() => {
         NMS.SNMPCollectInterval = 2000;
         NMS nms = Lab.Start();
         Assert.True(Lab.Until(() => File.Exists("S127.0.0.1.rrd"), 20));
-        Form graph = Lab.Modal(() => Lab.DeviceMenu(nms, 0, "Day traffic lo"));
+        Form dialog = null;
+        Form graph = Lab.Modal(() => Lab.DeviceMenu(nms, 0, "Day traffic lo"), shown => {
+          dialog = Lab.Modal(() => ((Button)shown.Controls[0]).PerformClick(), print => print.AcceptButton.PerformClick());
+          shown.Close();
+        });
         Assert.IsType<NMS.graph>(graph);
         Assert.True(File.Exists("g1.png"));
+        Assert.Equal(DialogResult.OK, dialog.DialogResult);
+        Lab.Shell("grep -q '^%!PS' $(dirname $CUPS_SERVER)/spool/d*");
+        Assert.True(nms.Visible);
         nms.Close();
         Assert.DoesNotContain("RRDtool Stderr", File.ReadAllText("Event.log"));
       }, "device.xml", router);

@@ -100,8 +100,9 @@ using Xunit;
       Assert.Fail("no menu item " + text);
     }
 
-    // Does open, which shows a modal window (a dialog or a message box), closes that window and returns it.
-    public static Form Modal(Action open) {
+    // Does open, which shows a modal window (a dialog or a message box), answers that window (by
+    // default closes it) and returns it.
+    public static Form Modal(Action open, Action<Form> answer = null) {
       Form modal = null;
       System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
       timer.Interval = 300;
@@ -111,7 +112,8 @@ using Xunit;
         }
         if (modal != null) {
           timer.Stop();
-          modal.Close();
+          if (answer == null) modal.Close();
+          else answer(modal);
         }
       };
       timer.Start();
