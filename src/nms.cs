@@ -108,7 +108,7 @@ using System.Net.NetworkInformation;
 
       AlarmInit();
 
-      Discovery.Init( myaddr[0] );
+      Discovery.Init( Array.Find(myaddr, a => a.AddressFamily == AddressFamily.InterNetwork) );
       Scan.Init();
       SNMPCollect.Init();
       ReCheck.Init();
@@ -320,7 +320,7 @@ using System.Net.NetworkInformation;
       Scan.Close();
       SNMPCollect.Close();
       ReCheck.Close();
-      udpclient.Close();
+      if (udpclient != null) udpclient.Close();
       logmsg( "Program stopped." );
       logSave();
     }
@@ -850,7 +850,7 @@ using System.Net.NetworkInformation;
         while (p < receiveData.Length) {
           if (receiveData[p] == 0x30) {
             if (receiveData[p+1] > 127) {
-              p = p + 4;
+              p = p + lengthlength(receiveData, p, ref tlength) + 1;
             }
             else {
               p = p + 2;
@@ -920,7 +920,7 @@ using System.Net.NetworkInformation;
             device.addDevice(IPAddress.Parse(elementip));
           }
           else {
-            Scan.q.Enqueue(dev);
+            lock (Scan.sync) Scan.q.Enqueue(dev);
             msg = msg + device.devices[dev].sysName;
             SNMP snmp = new SNMP();
             snmp.Open(elementip, community);
@@ -929,11 +929,12 @@ using System.Net.NetworkInformation;
               if (snmp.get("getnext") == 0x04 && snmp.snmpMib.Length >= OIDciscoCdpIp.Length && snmp.snmpMib.Substring(0,OIDciscoCdpIp.Length) == OIDciscoCdpIp && snmp.snmpIp.Length > 0) {
                 int neighbor = device.FindIP(IPAddress.Parse(snmp.snmpIp));
                 if (neighbor >= 0) {
-                  Scan.q.Enqueue(neighbor);
+                  lock (Scan.sync) Scan.q.Enqueue(neighbor);
                 }
               }
               else break;
             }
+            snmp.Close();
           }
         }
       }
@@ -1389,8 +1390,8 @@ using System.Net.NetworkInformation;
                 XmlR.ReadEndElement();
                 Hub.AddConnection(i, devices[i].ifInf[j].ipAdEntAddr, devices[i].ifInf[j].ipAdEntNetMask);
               }
-              XmlR.ReadEndElement();
             }
+            XmlR.ReadEndElement();
           }
           XmlR.Close();
           deviceChanged = true;
@@ -1707,7 +1708,7 @@ using System.Net.NetworkInformation;
       //  Look for dead devices
       //
       private const int MAXTHREADS = 4;
-      static private Object sync = new Object();
+      static public Object sync = new Object();
       public static Queue<int> q = new Queue<int>();
       static private Thread[] scanThread = new System.Threading.Thread[MAXTHREADS];
       static private int scanDeviceIndex = 0;
@@ -1739,8 +1740,8 @@ using System.Net.NetworkInformation;
         Ping ping = new Ping();
         bool qitem = false;
         int i;         
-        try {
-          while(true) {
+        while(true) {
+          try {
             lock (sync) {
               if (q.Count != 0) {
                 i = q.Dequeue();
@@ -1769,14 +1770,15 @@ using System.Net.NetworkInformation;
                       if (pip.Equals(device.devices[i].ip) && !qitem) {
                         string name = "P" + device.devices[i].ip.ToString() + ".rrd";
                         DateTime gclocknow = DateTime.Now;
-                        if (gclocknow < RRDTool.gclock) return;
-                        RRDTool.gclock = gclocknow;
-                        TimeSpan t = gclocknow.Subtract( t1970 );
-                        long seconds = t.Ticks / 10000000;
-                        if (device.devices[i].pingdata == "") {
-                          device.devices[i].pingdata = "update " + name;
+                        if (!(gclocknow < RRDTool.gclock)) {
+                          RRDTool.gclock = gclocknow;
+                          TimeSpan t = gclocknow.Subtract( t1970 );
+                          long seconds = t.Ticks / 10000000;
+                          if (device.devices[i].pingdata == "") {
+                            device.devices[i].pingdata = "update " + name;
+                          }
+                          device.devices[i].pingdata = device.devices[i].pingdata + " " + seconds + ":" + reply.RoundtripTime;
                         }
-                        device.devices[i].pingdata = device.devices[i].pingdata + " " + seconds + ":" + reply.RoundtripTime;
                         if (device.devices[i].pingdata.Length > 300) {
                           lock(device.sync) {
                             if (!File.Exists(name)) RRDTool.CallRRDTool("create " + name + " -s 60 DS:Ping:GAUGE:120:0:U RRA:MAX:0.5:2:720 RRA:MAX:0.5:60:720");
@@ -1795,7 +1797,7 @@ using System.Net.NetworkInformation;
                           logmsg( "Interface up " + device.devices[i].sysName + ":" + device.devices[i].ifInf[j].ifDescr + " - " + pip.ToString());
                         }
                       }
-                      else q.Enqueue(i);
+                      else lock (sync) q.Enqueue(i);
                     }                    
                     else {
                       statustext = "Scan ping failed: " + pip.ToString() + ", " + reply.Status;
@@ -1808,16 +1810,16 @@ using System.Net.NetworkInformation;
                           logmsg( "Interface down " + device.devices[i].sysName + ":" + device.devices[i].ifInf[j].ifDescr + " - " + pip.ToString());
                         }
                       }
-                      else q.Enqueue(i);
+                      else lock (sync) q.Enqueue(i);
                     }
                   }
                 }
               }
             }
           }
-        }
-        catch {
-          logmsg( "Ping scan task exception" );
+          catch {
+            logmsg( "Ping scan task exception" );
+          }
         }
       }
     }
@@ -2396,6 +2398,7 @@ using System.Net.NetworkInformation;
             logmsg("RRDtool Stderr: " + foo);
             logmsg("RRDtool Cmd: " + cmd);
           }
+          a.Close();
         }
       }
 
@@ -2441,6 +2444,7 @@ using System.Net.NetworkInformation;
         pb.Location = new Point(fileimage.Width-100,3);
         pb.AutoSize = true;
         pb.Click += new EventHandler(pb_Click);
+        fileimage.Dispose();
       }
 
       private void pb_Click(object sender, EventArgs e) {
@@ -2469,6 +2473,7 @@ using System.Net.NetworkInformation;
           drawFont, Brushes.Black, 
           new RectangleF(TitleMargin, PrintTop, fileimage.Width-TitleMargin, TitleSpace-1), 
           drawFormat);
+        fileimage.Dispose();
       }
       
       private void graph_Paint(object sender, PaintEventArgs e) {
@@ -2483,6 +2488,7 @@ using System.Net.NetworkInformation;
           drawFont, Brushes.Black, 
           new RectangleF(TitleMargin, 0, fileimage.Width-TitleMargin, TitleSpace-1), 
           drawFormat);
+        fileimage.Dispose();
       }
     }
   }

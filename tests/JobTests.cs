@@ -31,9 +31,11 @@ using Xunit;
     public void TrapIsLoggedAndItsAgentAddedOrScannedAgain() {
       Lab.Run(() => {
         NMS nms = Lab.Start();
-        Lab.Shell("snmptrap -v 1 -c public 127.0.0.1:162 1.3.6.1.4.1.9 127.0.0.5 2 0 '' 1.3.6.1.2.1.2.2.1.1.2 i 2");
+        string name = new string('n', 150); // makes the varbind list 128 to 255 bytes long
+        Lab.Shell("snmptrap -v 1 -c public 127.0.0.1:162 1.3.6.1.4.1.9 127.0.0.5 2 0 '' 1.3.6.1.2.1.2.2.1.1.2 i 2 1.3.6.1.2.1.1.5.0 s " + name);
         Assert.True(Lab.Until(() => Lab.Log().Contains("SNMP Trap: 127.0.0.5, linkDown:0, "), 20));
         Assert.Contains("[ifIndex.2]2, ", Lab.Log());
+        Assert.Contains(name + ", ", Lab.Log());
         Assert.NotEqual(-1, NMS.device.FindIP(IPAddress.Parse("127.0.0.5")));
         Lab.Shell("snmptrap -v 1 -c public 127.0.0.1:162 1.3.6.1.4.1.9 127.0.0.1 3 0 '' 1.3.6.1.2.1.2.2.1.1.1 i 1");
         Assert.True(Lab.Until(() => Lab.Log().Contains("SNMP Trap: 127.0.0.1, linkUp:0, [ifIndex.1]1, labrouter"), 20));
@@ -41,21 +43,28 @@ using Xunit;
       }, "device.xml", router);
     }
 
+    // The four devices before the host have an address that can't be pinged.
+    static string unpingable = Lab.Device("nat", "127.1.0.6", false).Replace("</status>", "</status><NATaddress>127.1.0.256</NATaddress>");
+
     [Fact]
     public void ScanMarksAHostThatStopsAnsweringDownAndAlarmsUntilAcknowledged() {
       Lab.Run(() => {
         Lab.Shell("ip addr replace 127.1.0.5/32 dev lo");
         NMS nms = Lab.Start();
-        Assert.True(Lab.Until(() => NMS.device.devices[0].pingdata != "", 20));
+        NMS.device.Device host = NMS.device.devices[4];
+        Assert.True(Lab.Until(() => host.pingdata != "", 30));
+        NMS.RRDTool.gclock = DateTime.Now.AddHours(1); // as if the clock were set back an hour
+        int good = host.ifInf[0].goodbad;
+        Assert.True(Lab.Until(() => host.ifInf[0].goodbad > good + 4, 30));
         Lab.Shell("ip addr del 127.1.0.5/32 dev lo");
         Assert.True(Lab.Until(() => Lab.Log().Contains("Interface down host:Unknown - 127.1.0.5"), 60));
-        Assert.Equal(3, NMS.device.devices[0].ifInf[0].status);
-        Assert.False(NMS.device.devices[0].ifInf[0].alarmack);
+        Assert.Equal(3, host.ifInf[0].status);
+        Assert.False(host.ifInf[0].alarmack);
         Lab.Menu(nms, "Acknowledge Alarms");
-        Assert.True(NMS.device.devices[0].ifInf[0].alarmack);
+        Assert.True(host.ifInf[0].alarmack);
         nms.Close();
         Assert.True(File.Exists("P127.1.0.5.rrd"));
-      }, "device.xml", Lab.Devices("", Lab.Device("host", "127.1.0.5", false)));
+      }, "device.xml", Lab.Devices("", unpingable, unpingable, unpingable, unpingable, Lab.Device("host", "127.1.0.5", false)));
     }
 
     [Fact]

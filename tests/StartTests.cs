@@ -2,29 +2,39 @@ namespace nms.tests {
 using System;
 using System.Drawing;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using Xunit;
 
   public class StartTests {
     static string devices = Lab.Devices("<Hub ip=\"127.0.5.0\" mask=\"255.255.255.0\" x=\"300\" y=\"40\" />",
-      Lab.Device("a", "127.0.5.1", false), Lab.Device("b", "127.0.5.2", false), Lab.Device("c", "127.0.5.3", false));
+      Lab.Device("a", "127.0.5.1", false), Lab.Device("b", "127.0.5.2", false),
+      "<Device><hide>False</hide><sysName>z</sysName><ip>127.0.5.9</ip><sysLocation /><sysContact /><type>2</type><SNMPcheck>True</SNMPcheck>"
+      + "<hasCDP>False</hasCDP><ifNumber>0</ifNumber></Device>", Lab.Device("c", "127.0.5.3", false));
 
+    // Here the trap port is taken, and a device before the last has no interfaces.
     [Fact]
     public void StartLoadsDevicesAndCloseSavesAll() {
       Lab.Run(() => {
-        NMS nms = Lab.Start();
-        Assert.Equal(3, NMS.device.max);
-        Assert.Equal("b", NMS.device.devices[1].sysName);
-        Assert.Equal(1, NMS.Hub.max);
-        Assert.Equal(3, NMS.Hub.hubs[0].number);
-        Assert.Equal(300, NMS.Hub.hubs[0].x);
-        nms.Close();
-        Assert.Contains("<Community>public</Community>", File.ReadAllText("discovery.xml"));
-        Assert.Contains("<Options>", File.ReadAllText("device.xml"));
-        Assert.Contains("<ip>127.0.5.3</ip>", File.ReadAllText("device.xml"));
-        Assert.Contains("x=\"300\"", File.ReadAllText("device.xml"));
-        Assert.Contains("Program stopped.", File.ReadAllText("Event.log"));
+        using (Socket taken = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp)) {
+          taken.ExclusiveAddressUse = true;
+          taken.Bind(new IPEndPoint(IPAddress.Any, 162));
+          NMS nms = Lab.Start();
+          Assert.Contains("Problem opening the socket for SNMP traps.", Lab.Log());
+          Assert.Equal(4, NMS.device.max);
+          Assert.Equal("b", NMS.device.devices[1].sysName);
+          Assert.Equal(1, NMS.Hub.max);
+          Assert.Equal(3, NMS.Hub.hubs[0].number);
+          Assert.Equal(300, NMS.Hub.hubs[0].x);
+          nms.Close();
+          Assert.Contains("<Community>public</Community>", File.ReadAllText("discovery.xml"));
+          Assert.Contains("<Options>", File.ReadAllText("device.xml"));
+          Assert.Contains("<ip>127.0.5.3</ip>", File.ReadAllText("device.xml"));
+          Assert.Contains("x=\"300\"", File.ReadAllText("device.xml"));
+          Assert.Contains("Program stopped.", File.ReadAllText("Event.log"));
+        }
       }, "device.xml", devices);
     }
 
