@@ -2386,16 +2386,16 @@ using System.Net.NetworkInformation;
           a.StartInfo.Arguments = cmd;
           a.Start();
           a.WaitForExit(2000);
-          string foo = a.StandardOutput.ReadToEnd().Trim();
-          if (foo.Length != 0) {
-            if (!foo.StartsWith("801x")) {
-              logmsg("RRDtool Stdout: " + foo);
+          string output = a.StandardOutput.ReadToEnd().Trim();
+          if (output.Length != 0) {
+            if (!output.StartsWith("801x")) {
+              logmsg("RRDtool Stdout: " + output);
               logmsg("RRDtool Cmd: " + cmd);
             }
           }
-          foo = a.StandardError.ReadToEnd().Trim();
-          if (foo.Length != 0) {
-            logmsg("RRDtool Stderr: " + foo);
+          output = a.StandardError.ReadToEnd().Trim();
+          if (output.Length != 0) {
+            logmsg("RRDtool Stderr: " + output);
             logmsg("RRDtool Cmd: " + cmd);
           }
           a.Close();
