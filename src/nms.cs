@@ -1023,7 +1023,7 @@ using System.Net.NetworkInformation;
         for (int j=0; j<packet[i+1]; j++) {
           m = m * 256 + (packet[i+j+2] & 0xFF);
         }
-        return i + (int)packet[i+1] + 2;
+        return i + packet[i+1] + 2;
       }
       m = -1;
       return i + 1;
@@ -1040,7 +1040,7 @@ using System.Net.NetworkInformation;
       }
       else {
         size = 1;
-        m = (int)Convert.ToInt16(packet[p+1]);
+        m = packet[p+1];
       }
       return size;
     }
@@ -2135,7 +2135,7 @@ using System.Net.NetworkInformation;
         packet[i2++] = 0x06;         //              object identifier
         packet[i2++] = Convert.ToByte(oidcount-1);
         packet[i2++] = 0x2B;         //                object 1.3
-        for (int i=2; i<oidcount; i++) packet[i2++] = Convert.ToByte(oid[i]);
+        for (int i=2; i<oidcount; i++) packet[i2++] = oid[i];
         packet[i2++] = 0x05;         //              NULL
         packet[i2++] = 0x00;         //              "
 
@@ -2168,8 +2168,8 @@ using System.Net.NetworkInformation;
           logmsg("Error near 1st 0x030 " + snmpHex + " " + iep.Address );
           return 0;
         }
-        pos = pos + Convert.ToInt16(packet[pos+1]) + 2;
-        pos = pos + Convert.ToInt16(packet[pos+1]) + 2;
+        pos = pos + packet[pos+1] + 2;
+        pos = pos + packet[pos+1] + 2;
         if (packet[pos]==0xA2) {
           pos = pos + lengthlength(packet, pos, ref len) + 1;
         }
@@ -2178,9 +2178,9 @@ using System.Net.NetworkInformation;
           logmsg("Error near 0xA2 " + snmpHex + " " + iep.Address );
           return 0;
         }
-        pos = pos + Convert.ToInt16(packet[pos+1]) + 2;
-        pos = pos + Convert.ToInt16(packet[pos+1]) + 2;
-        pos = pos + Convert.ToInt16(packet[pos+1]) + 2;
+        pos = pos + packet[pos+1] + 2;
+        pos = pos + packet[pos+1] + 2;
+        pos = pos + packet[pos+1] + 2;
         if (packet[pos]==0x30) {
           pos = pos + lengthlength(packet, pos, ref len) + 1;
         }
@@ -2205,21 +2205,21 @@ using System.Net.NetworkInformation;
           }
           int index = 0;
           for (int i = pos+3; i < pos+blen+2; i++) {
-            int k = Convert.ToInt32(packet[i]);
+            int k = packet[i];
             index = (index << 7) + (k & 0x7F);
             if (k < 0x80) {
               snmpMib = snmpMib + "." + index;
               index = 0;
             }
           }
-          pos = pos + Convert.ToInt16(packet[pos+1]) + 2;
+          pos = pos + packet[pos+1] + 2;
         }
         else {
           for (int i=0; i<n; i++) snmpHex = snmpHex + " " + hexch[packet[i] >> 4] + hexch[packet[i] & 0x0f];
           logmsg("Error near MIB " + snmpHex + " " + iep.Address );
           return 0;
         }
-        int type = Convert.ToInt16(packet[pos]);
+        int type = packet[pos];
         int p = pos + lengthlength(packet, pos, ref len) +1;
         snmpInt = 0;
         snmpString = "";
