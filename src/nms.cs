@@ -862,8 +862,7 @@ using System.Net.NetworkInformation;
             p = p + receiveData[p+1] + 2;
           }
           else if (receiveData[p] == 0x04) {
-            int index = 0;
-            index = lengthlength(receiveData, p, ref tlength);
+            int index = lengthlength(receiveData, p, ref tlength);
             if (tlength < 0 || tlength > receiveData.Length - (p + index + 1)) {
               throw new IndexOutOfRangeException();
             }
@@ -1059,10 +1058,8 @@ using System.Net.NetworkInformation;
     private static Object logsync = new Object();
 
     public static void logmsg(string msg) {
-      DateTime currentDateTime;
       lock (logsync) {
-        currentDateTime = System.DateTime.Now;
-        logdata = currentDateTime.ToLocalTime() + ": " + msg + "\r\n" + logdata;
+        logdata = DateTime.Now.ToLocalTime() + ": " + msg + "\r\n" + logdata;
         if (logdata.Length > LOGSIZE) {
           logdata = logdata.Substring(0, LOGSIZE);
         }
