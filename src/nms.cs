@@ -1588,7 +1588,7 @@ using System.Net.NetworkInformation;
           snmp.snmpMib = "1.3.6.1.2.1.2.2.1.1";
           int length = snmp.snmpMib.Length;
           for (int i2 = 0; i2 < numInterfaces; i2++) {
-              if (snmp.get("getnext") == 0x02 && snmp.snmpMib.Length >= length && snmp.snmpMib.Substring(0,"1.3.6.1.2.1.2.2.1.1".Length) == "1.3.6.1.2.1.2.2.1.1") {
+              if (snmp.get("getnext") == 0x02 && snmp.snmpMib.Length >= length && snmp.snmpMib.Substring(0,length) == "1.3.6.1.2.1.2.2.1.1") {
                 devices[dev].ifInf[i2].ifIndex = snmp.snmpInt;
               }
               else break;
